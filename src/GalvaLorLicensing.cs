@@ -3,16 +3,9 @@ using System.ComponentModel.Composition;
 using System.Globalization;
 using System.Linq;
 using Pegasus.Opera3SE.Commands;
-using Pegasus.Opera3SE.ExternalAccess;
 using Pegasus.Opera3SE.IMS.Messages;
 using Pegasus.Opera3SE.OperaDips.DipCore.Generic;
-using Pegasus.Opera3SE.OperaDips.DipRuntimeAssemblies.APBatchPayments;
-using Pegasus.Opera3SE.OperaDips.DipRuntimeAssemblies.RunOperaCommand;
-using Pegasus.Opera3SE.OperaDips.DipRuntimeAssemblies.Stock_Movement;
-using Pegasus.Opera3SE.Translation;
-using Pegasus.Opera3SE.Utility;
 using GalvaLor.Models;
-using Pegasus.Opera3SE.Data;
 
 namespace GalvaLor
 {
