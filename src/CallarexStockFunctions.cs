@@ -314,7 +314,7 @@ namespace GalvaLor
                 }
             }
 
-            if (quantityToMove < quantity)
+            if (quantityToMove < Math.Abs(quantity))
             {
                 // This gives a blended unit cost. Any part not covered by layers is priced at the
                 // incoming unitCost. For example, 10 needed, 6 taken at 2.00 (12.00) and 4 left at
@@ -999,17 +999,17 @@ namespace GalvaLor
                 quantityOverAvailable = NegativeStock(stockItem, warehouseCode, quantity, "J", date, companyContext);
             }
 
-            // The moved quantity is capped at the adjustment quantity.
-            PostStockTransaction(stockItem, warehouseCode, "J", date, quantity, Math.Min(quantity, quantityOverAvailable), reference, companyContext,
-                                 systemContext,
-                                 "", unitCost, 0, null, "", comment, "", applyLandedCosts, landedCost, stockToNominal, useCostCentres, useProjects, useDepartments, updateBalances);
-
-            // Average cost is updated after posting, using the unit cost, which the FIFO step may
-            // have blended.
+            // Average cost is updated before posting, so that it weighs the stock held before the
+            // adjustment, using the unit cost, which the FIFO step may have blended.
             if (stockItem.StockProfile.AverageCost)
             {
                 UpdateAverageCost(stockItem, stockPerWarehouse, quantity, unitCost);
             }
+
+            // The moved quantity is capped at the adjustment quantity.
+            PostStockTransaction(stockItem, warehouseCode, "J", date, quantity, Math.Min(quantity, quantityOverAvailable), reference, companyContext,
+                                 systemContext,
+                                 "", unitCost, 0, null, "", comment, "", applyLandedCosts, landedCost, stockToNominal, useCostCentres, useProjects, useDepartments, updateBalances);
         }
 
         /// <summary>
@@ -1279,10 +1279,11 @@ namespace GalvaLor
             if (stockTransaction.TransType == "I")
             {
                 stockPerWarehouse.PeriodCurrentIssueTotal -= stockTransaction.Quantity;
-                // Last-issue dates only move forward, so back-dated issues leave them unchanged.
-                stockPerWarehouse.LastIssueDate = (stockTransaction.Date > stockPerWarehouse.LastIssueDate) ? stockTransaction.Date : stockPerWarehouse.LastIssueDate;
+                // Last-issue dates only move forward from an earlier or empty one, so back-dated
+                // issues leave them unchanged.
+                stockPerWarehouse.LastIssueDate = stockTransaction.Date.GreaterThan(stockPerWarehouse.LastIssueDate) ? stockTransaction.Date : stockPerWarehouse.LastIssueDate;
 
-                stockItem.LastIssued = (stockTransaction.Date > stockItem.LastIssued) ? stockTransaction.Date : stockItem.LastIssued;
+                stockItem.LastIssued = stockTransaction.Date.GreaterThan(stockItem.LastIssued) ? stockTransaction.Date : stockItem.LastIssued;
             }
 
             // Because an issue's CostPrice is already a total, the cost value for an issue
