@@ -1,6 +1,5 @@
 // Stand-in for the host's SDK: the company tables that the plug-in uses, with only the fields it reads or writes.
 using System;
-using Pegasus.Opera3SE.Data.OperaORM;
 
 namespace Pegasus.Opera3SE.Data.OperaORM.Company.Models
 {

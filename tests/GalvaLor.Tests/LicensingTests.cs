@@ -60,12 +60,24 @@ namespace GalvaLor.Tests
         }
 
         [Fact]
-        public void UnknownFunctionFailsAndUsersMustBeANumber()
+        public void UnknownFunctionUsersAndUnreachableServiceFail()
         {
             var result = Ask("Activate");
             Assert.False(result.Success);
             Assert.Equal("Function 'Activate' not recognised.", result.MessageText);
             Assert.Throws<FormatException>(() => Host.Run("CNGalvaLorLicensing", "Function=GetFeatures", "Users=many"));
+            string address = Environment.GetEnvironmentVariable("GALVALOR_LICENSING_URL");
+            Environment.SetEnvironmentVariable("GALVALOR_LICENSING_URL", "http://localhost:1");
+            try
+            {
+                Assert.Equal("N", Ask("CheckLicensedUsers").MessageText);
+                Assert.DoesNotContain("L123", Ask("CheckCachedActivation").MessageText);
+                Assert.NotEmpty(Ask("CheckCachedActivation").MessageText);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("GALVALOR_LICENSING_URL", address);
+            }
         }
     }
 }
