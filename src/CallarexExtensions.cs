@@ -12,10 +12,7 @@ namespace GalvaLor
         /// </summary>
         public static decimal ConvertQuantity(this StockItem stockItem, decimal quantity)
         {
-            if (stockItem == null)
-            { throw new ArgumentNullException(nameof(stockItem)); }
-            StockProfile profile = stockItem.StockProfile;
-            return quantity / (profile.Factor == 0 ? (int)Math.Pow(10, (int)profile.QDecimalPlaces) : profile.Factor);
+            return quantity / CallarexSopFunctions.CalculateLineQuantity(1, stockItem);
         }
 
         /// <summary>A stored price in money: divided by 10 to the profile's price decimals.</summary>
