@@ -73,6 +73,7 @@ namespace GalvaLor
             // sign flipped and posted to the debtors control account, so the two transfers sum to
             // zero.
             CashbookNominalTransfer nomtrans2 = nomtrans.CopyRecord().AsCashbookNominalTransfer();
+            nomtrans2.SetNewRecordId();
 
             // A debtors control code holds an 8-character account followed by an optional
             // 4-character cost centre, so the first eight characters are the account and anything

@@ -86,12 +86,12 @@ namespace GalvaLor
             return companyContext.NominalOptions.Select(o => o.HomeDecimalPlaces).SingleOrDefault();
         }
 
-        /// <summary>The VAT rate row for a country type, VAT type and VAT code, or null.</summary>
+        /// <summary>The sales ledger's VAT rate row for a country type, VAT type and VAT code, or null.</summary>
         public static SystemVatRate GetSystemVatRate(string vatCountryType, string vatType, string vatCode, CompanyDatabase companyContext)
         {
             if (companyContext == null)
             { throw new ArgumentNullException(nameof(companyContext)); }
-            return companyContext.SystemVatRates.FirstOrDefault(r => r.VatCountryTypeCode == vatCountryType && r.VatTypeCode == vatType && r.VatCode == vatCode);
+            return companyContext.SystemVatRates.FirstOrDefault(r => r.Ledger == "S" && r.VatCountryTypeCode == vatCountryType && r.VatTypeCode == vatType && r.VatCode == vatCode);
         }
 
         /// <summary>

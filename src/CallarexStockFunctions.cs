@@ -185,8 +185,8 @@ namespace GalvaLor
             stockItem.QuantityAllocated -= quantityUpdated;
             stockItem.FreeStockQuantity += quantityUpdated;
 
-            stockPerWarehouse.SalesOrderQuantity += quantityUpdated;
-            stockItem.SalesOrderQuantity += quantityUpdated;
+            stockPerWarehouse.SalesOrderQuantity -= quantityUpdated;
+            stockItem.SalesOrderQuantity -= quantityUpdated;
 
             return -quantityUpdated;
         }
@@ -1286,15 +1286,15 @@ namespace GalvaLor
                 stockItem.LastIssued = stockTransaction.Date.GreaterThan(stockItem.LastIssued) ? stockTransaction.Date : stockItem.LastIssued;
             }
 
-            // Because an issue's CostPrice is already a total, the cost value for an issue
-            // multiplies it by 1. For other types it multiplies the unit cost by the quantity.
-            UpdateHistoricalStock(stockItem, stockTransaction.WarehouseReference, stockTransaction.Date, stockPerWarehouse.BinNumber, stockTransaction.TransType, -stockTransaction.Quantity, -(stockTransaction.TransType == "I" ? 1 : stockTransaction.Quantity) * stockTransaction.CostPrice, companyContext);
+            // Because an issue's CostPrice is already a total, the cost value for an issue is
+            // minus it. For other types it multiplies the unit cost by the quantity.
+            UpdateHistoricalStock(stockItem, stockTransaction.WarehouseReference, stockTransaction.Date, stockPerWarehouse.BinNumber, stockTransaction.TransType, stockTransaction.TransType == "I" ? -stockTransaction.Quantity : stockTransaction.Quantity, (stockTransaction.TransType == "I" ? -1 : stockTransaction.Quantity) * stockTransaction.CostPrice, companyContext);
 
             if (updateBalances)
             {
                 // The valuation change is the converted quantity times the converted cost, and
-                // takes the sign of the quantity.
-                decimal quantity2 = CallarexExtensions.ConvertQuantity(stockItem, stockTransaction.Quantity) * CallarexExtensions.ConvertPrice(stockItem, stockTransaction.CostPrice);
+                // takes the sign of the quantity; an issue's cost is already its total.
+                decimal quantity2 = (stockTransaction.TransType == "I" ? -1 : CallarexExtensions.ConvertQuantity(stockItem, stockTransaction.Quantity)) * CallarexExtensions.ConvertPrice(stockItem, stockTransaction.CostPrice);
                 UpdateCompanyStockValuation(companyContext.CompanyId, quantity2, systemContext);
             }
 

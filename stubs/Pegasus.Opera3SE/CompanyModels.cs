@@ -183,18 +183,19 @@ namespace Pegasus.Opera3SE.Data.OperaORM.Company.Models
 
     public class SalesAccount : Record
     {
-        /// <summary>The fields that a copy can leave out; 54 names the balances and dates that a new account must not inherit from its model.</summary>
+        /// <summary>The fields that a copy can leave out; 54 names the model flag, balances and date that a new account must not inherit from its model.</summary>
         [Flags]
         public enum Fields
         {
             None = 0,
             Name = 1,
             CurrentBalance = 2,
-            Turnover = 4,
+            ModelIndicator = 4,
             CreditLimit = 8,
             OrderBalance = 16,
             LastInvoiced = 32,
-            CreationDate = 64
+            CreationDate = 64,
+            Turnover = 128
         }
 
         public object CRMCompany { get; set; }

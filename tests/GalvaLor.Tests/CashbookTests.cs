@@ -31,6 +31,7 @@ namespace GalvaLor.Tests
             Assert.Equal(new[] { "BANK0001", "DEBTORS1" }, legs.Select(t => t.NominalAccountCode));
             Assert.Equal(new[] { "CC01", "CC01" }, legs.Select(t => t.CostCentreCode));
             Assert.Equal(new[] { 12.50M, -12.50M }, legs.Select(t => t.Value));
+            Assert.NotEqual(legs[0].RecordId, legs[1].RecordId);
             Assert.Same(bank, GetNominalBank("BANK0001CC01", db));
             Assert.Null(GetNominalBank("BANK0002CC01", db));
         }

@@ -111,14 +111,14 @@ namespace GalvaLor.Tests
             var db = Company.Build();
             var model = db.Customer();
             model.ModelIndicator = true;
-            model.Turnover = 900;
             model.OrderBalance = 50;
             model.LastInvoiced = Company.Today;
             var account = CreateSalesAccountFromModel("CUST01", "NEW01", "New Customer Co", db);
             Assert.Equal("NEW01", account.SalesAccountCode);
             Assert.NotEqual(model.RecordId, account.RecordId);
             Assert.Equal(new[] { "NEW  ", "CUSTO", "CO   ", "     " }, new[] { account.Key1Field, account.Key2Field, account.Key3Field, account.Key4Field });
-            Assert.Equal(new[] { 0M, 0M, 0M, 1000M }, new[] { account.CurrentBalance, account.Turnover, account.OrderBalance, account.CreditLimit });
+            Assert.Equal(new[] { 0M, 0M, 1000M }, new[] { account.CurrentBalance, account.OrderBalance, account.CreditLimit });
+            Assert.False(account.ModelIndicator);
             Assert.Null(account.LastInvoiced);
             Assert.Equal("AN01", account.CustomerAnalysis);
             Assert.Null(account.CustomerProfileByAccountCode);
@@ -140,6 +140,7 @@ namespace GalvaLor.Tests
         {
             var db = Company.Build();
             var system = Company.BuildSystem();
+            db.SystemVatRates.Local.Insert(0, new SystemVatRate { Ledger = "P", VatCountryTypeCode = "H", VatCode = "1", VatTypeCode = "S", NominalAccountCode = "VATIN001", Box8Indicator = true });
             var header = new SOPHeader { PostAccountCode = "CUST01", SalesAccountCode = "DELIV1", InvoiceDate = Company.Today, Invoice = "INV00010", CustomerReference = "PO9", DueDate = Company.Today.AddDays(30) };
             var transaction = CreateSalesTransactionFromSop(header, db.Customer(), false, db);
             var analysis = CreateSalesAnalysisFromSop(db.Customer(), transaction, OrderLine(), true, db);

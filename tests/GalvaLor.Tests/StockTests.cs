@@ -31,7 +31,7 @@ namespace GalvaLor.Tests
             var deallocation = db.StockTransactions.Local[1];
             Assert.Equal(new[] { "D", "SO1" }, new[] { deallocation.TransType, deallocation.Reference });
             Assert.Equal(new[] { -400M, 400M }, new[] { deallocation.Quantity, allocation.QuantityMoved });
-            Assert.Equal(new[] { 400M, 200M }, new[] { warehouse.FreeStock, warehouse.QuantityAllocated });
+            Assert.Equal(new[] { 400M, 200M, 600M }, new[] { warehouse.FreeStock, warehouse.QuantityAllocated, warehouse.SalesOrderQuantity });
             Assert.Equal(0M, DeallocateStock(db.Widget(), "MAIN", -400, 1000, new SOPHeader { DocumentNumber = "DOC2" }, null, db));
             Assert.Equal(2, db.StockTransactions.Local.Count);
         }
@@ -68,7 +68,8 @@ namespace GalvaLor.Tests
             Assert.Equal(new[] { 500M, 800M }, new[] { adjustment.Quantity, adjustment.CostPrice });
             Assert.Equal(500M, GetStockPerWarehouse("WIDGET", "MAIN", db).QuantityInStock);
             Assert.Equal(500M, db.Widget().QuantityInStock);
-            Assert.NotNull(db.StockHistoricalStocks.Local.SingleOrDefault(h => h.WarehouseReference == "MAIN" && h.Date == Company.Today));
+            var history = db.StockHistoricalStocks.Local.Single(h => h.WarehouseReference == "MAIN" && h.Date == Company.Today);
+            Assert.Equal(new[] { 500M, 400000M }, new[] { history.Quantity, history.CostValue });
             var legs = db.StockNominalTransfers.Local;
             Assert.Equal(new[] { "GOODSIN1", "STOCK001" }, legs.Select(t => t.NominalAccountCode));
             Assert.Equal(new[] { -40M, 40M }, legs.Select(t => t.Value));
@@ -115,11 +116,13 @@ namespace GalvaLor.Tests
         public void IssuePostsTheTotalCost()
         {
             var db = Company.Build();
-            StockIssue(db.Widget(), "MAIN", Company.Today, 300, "ISS1", db, Company.BuildSystem(), false, true);
+            var system = Company.BuildSystem();
+            StockIssue(db.Widget(), "MAIN", Company.Today, 300, "ISS1", db, system, true, true);
             var issue = db.StockTransactions.Local.Single();
             Assert.Equal(new[] { -300M, 1500M, 15M }, new[] { issue.Quantity, issue.CostPrice, issue.SellingValue });
             Assert.Equal(new[] { "CATOUT01", "STOCK001" }, db.StockNominalTransfers.Local.Select(t => t.NominalAccountCode));
             Assert.Equal(new[] { 15M, -15M }, db.StockNominalTransfers.Local.Select(t => t.Value));
+            Assert.Equal(4985M, system.SystemCompanyControls.Local[0].StockValuation);
             var warehouse = GetStockPerWarehouse("WIDGET", "MAIN", db);
             Assert.Equal(new[] { -300M, 300M }, new[] { warehouse.QuantityInStock, warehouse.PeriodCurrentIssueTotal });
             Assert.Equal(Company.Today, db.Widget().LastIssued);
