@@ -24,9 +24,9 @@ namespace GalvaLor.Tests
         }
 
         [Fact]
-        public void ActivationRefusedLeavesTheDetailsUnset()
+        public void RefusedActivationAndProductInformationLeaveTheTextUnset()
         {
-            foreach (string function in new[] { "ActivateProduct", "GetActivationDetails" })
+            foreach (string function in new[] { "ActivateProduct", "GetActivationDetails", "GetCallarexLatestNews", "GetCurrentVersion", "GetPromotedProducts" })
             {
                 var result = Ask(function);
                 Assert.True(result.Success);
@@ -46,17 +46,6 @@ namespace GalvaLor.Tests
             Assert.Null(Ask("GetFeatures").MessageText);
             Assert.Null(Ask("GetLastOperaVersionSupported").MessageText);
             Assert.Equal("N", Ask("IsProductSupported").MessageText);
-        }
-
-        [Fact]
-        public void ProductInformationRefusedLeavesTheTextUnset()
-        {
-            foreach (string function in new[] { "GetCallarexLatestNews", "GetCurrentVersion", "GetPromotedProducts" })
-            {
-                var result = Ask(function);
-                Assert.True(result.Success);
-                Assert.Null(result.MessageText);
-            }
         }
 
         [Fact]
