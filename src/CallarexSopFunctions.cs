@@ -42,6 +42,9 @@ namespace GalvaLor
                 )
                 .ToList();
 
+            // A document with no active lines totals zero.
+            if (transactionTotals.Count == 0) transactionTotals.Add(new Models.SopTransactionTotalsDTO());
+
             // Home decimals are fixed at 2 here, so this divisor is 100 whatever the line decimals
             // were.
             int homeDecimals = 2;

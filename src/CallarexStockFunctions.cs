@@ -269,7 +269,7 @@ namespace GalvaLor
         /// <returns></returns>
         private static decimal FifoStock(StockItem stockItem, string warehouseCode, decimal quantity, string type, DateTime? date, ref decimal unitCost, ref decimal landedCost, CompanyDatabase companyContext)
         {
-            // search for stock fifo
+            // search for stock fifo, oldest layer first
 
             List<StockTransaction> stockTransactions = companyContext.StockTransactions
                 .Where(t => (t.StockReference == stockItem.StockReference)
@@ -277,6 +277,7 @@ namespace GalvaLor
                             && (t.Quantity > 0)
                             && (t.QuantityMoved < t.Quantity)
                             && ("JRTX".IndexOf(t.TransType) >= 0))
+                .OrderBy(t => t.Date)
                 .ToList();
 
             // The sign is dropped here, so callers may pass issue or adjustment quantities with

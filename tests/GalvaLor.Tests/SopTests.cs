@@ -140,6 +140,9 @@ namespace GalvaLor.Tests
             var header = new SOPHeader { DocumentNumber = "DOC1" };
             CalculateDocumentTotals(header, db);
             Assert.Equal(new[] { 140M, 5M, 28M, 1M, 0.5M }, new[] { header.ExcludingVat, header.OverallDiscountValue, header.Vat, header.Settlement1DiscountAmount, header.Settlement2DiscountAmount });
+            header.DocumentNumber = "DOC3";
+            CalculateDocumentTotals(header, db);
+            Assert.Equal(new[] { 0M, 0M, 0M, 0M, 0M }, new[] { header.ExcludingVat, header.OverallDiscountValue, header.Vat, header.Settlement1DiscountAmount, header.Settlement2DiscountAmount });
         }
 
         [Fact]

@@ -150,6 +150,14 @@ namespace GalvaLor.Tests
             db.StockTransactions.Add(Layer(200, 250));
             StockIssue(item, "MAIN", Company.Today, 300, "ISS4", db, Company.BuildSystem(), false, false);
             Assert.Equal(900M, db.StockTransactions.Local.Last().CostPrice);
+            var newer = Layer(100, 300);
+            newer.Date = Company.Today;
+            var older = Layer(100, 600);
+            older.Date = Company.Today.AddDays(-1);
+            db.StockTransactions.Add(newer);
+            db.StockTransactions.Add(older);
+            StockIssue(item, "MAIN", Company.Today, 100, "ISS5", db, Company.BuildSystem(), false, false);
+            Assert.Equal(600M, db.StockTransactions.Local.Last().CostPrice);
         }
 
         [Fact]
